@@ -2,8 +2,8 @@ namespace Keystone.Core;
 
 public static class Fmt
 {
-    public static string Count(long n, string one, string many)
-        => n == 1 ? "1 " + one : $"{n:N0} {many}";
+    public static string Count(long n, string one, string? many = null)
+        => n == 1 ? "1 " + one : $"{n:N0} {many ?? one + "s"}";
 
     public static string Duration(double seconds)
     {

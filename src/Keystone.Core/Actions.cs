@@ -97,6 +97,7 @@ static class Actions
 
     static void Lock()
     {
+        if (LockIsRehearsal) return;
         Native.LockWorkStation();
     }
     // no-cover:end

@@ -27,12 +27,12 @@ public static class Analysis
             return "The left mouse button cannot be changed by itself: you would have no way to click. Add Ctrl, Alt, Shift or Win to it.";
         if (wheel && t.Mods == 0) return "The scroll wheel needs a modifier held with it (for example Ctrl + wheel up), or scrolling itself would be lost.";
 
-        if (r.TriggerKind != TriggerKind.Single && (mouse || t.Mods != 0))
+        if (r.TriggerKind != TriggerKind.Press && (mouse || t.Mods != 0))
             return "Double-tap and held-down triggers work on a single key, without modifiers.";
         var a = r.Action;
         bool combinable = a.Kind is ActKind.TapHold or ActKind.Layer;
         if (combinable && (mouse || t.Mods != 0)) return "Tap-or-hold and layers work on a single key, without modifiers.";
-        if (combinable && r.TriggerKind != TriggerKind.Single) return "Tap-or-hold and layers need the plain key as their trigger, not a double-tap or a hold.";
+        if (combinable && r.TriggerKind != TriggerKind.Press) return "Tap-or-hold and layers need the plain key as their trigger, not a double-tap or a hold.";
         if (combinable && r.LayerId != 0) return "A rule inside a layer cannot itself be a layer or tap-or-hold key.";
         if (wheel && a.Kind is ActKind.TapHold or ActKind.Layer) return "The scroll wheel cannot be held.";
         return InvalidAct(a);
@@ -87,7 +87,7 @@ public static class Analysis
             w.Add(new Warning(true, $"Another rule already uses {r.TriggerText(hkl)} in the same place: “{o.Title(hkl)}”. Only the one higher in the list will work."));
         }
 
-        if (r.TriggerKind == TriggerKind.Single && r.LayerId == 0)
+        if (r.TriggerKind == TriggerKind.Press && r.LayerId == 0)
         {
             var where = r.Scope == ScopeMode.Only ? r.Apps.Select(a => a.Exe).ToHashSet() : null;
             var scope = where != null ? " in the chosen program" : "";
@@ -167,7 +167,7 @@ public static class Analysis
         var out0 = new Dictionary<int, Rule>();
         foreach (var r in rules)
         {
-            if (!r.Enabled || r.LayerId != 0 || r.TriggerKind != TriggerKind.Single
+            if (!r.Enabled || r.LayerId != 0 || r.TriggerKind != TriggerKind.Press
                 || r.Trigger.Mods != 0 || r.Scope != ScopeMode.Everywhere || r.FullScreenOnly
                 || Keys.IsMouse(r.Trigger.Code)) continue;
             out0.TryAdd(r.Trigger.Code, r);
