@@ -74,7 +74,7 @@ public sealed class Act
         LayerName = LayerName
     };
 
-    public static Act ToKey(int code, int mods = 0) => new() { Kind = ActKind.Key, Key = new Chord(code, mods) };
+    public static Act ToKey(int code = 0, int mods = 0) => new() { Kind = ActKind.Key, Key = new Chord(code, mods) };
     public static Act Nothing() => new() { Kind = ActKind.Disable };
 
     /// <summary>An action performed once, rather than a key held down.</summary>

@@ -119,7 +119,7 @@ public sealed class LicencePage : PageBase {
             LicenceState.Trial     => "Everything works during the trial. After it ends, Keystone stops " +
                                       "remapping until a licence key is entered. Your profiles are kept and " +
                                       "can still be exported.",
-            LicenceState.Expired   => "The trial has ended. Enter a licence key to carry on.",
+            LicenceState.TrialExpired => "The trial has ended. Enter a licence key to carry on.",
             _                      => s.Message,
         };
 

@@ -21,7 +21,7 @@ public sealed class PermanentPage : PageBase
 
         Content = Kit.Stack(14,
             Kit.Card(Kit.Stack(8,
-                Kit.T("For simple swaps that must work everywhere", 15, isBold: true),
+                Kit.T("For simple swaps that must work everywhere", 15, bold: true),
                 Kit.T("Keystone's ordinary remapping works while Keystone is running, in ordinary windows. It cannot reach the sign-in screen, windows running as administrator, or games that block remappers. Windows has its own, much simpler mechanism for those places: a “scancode map” that the keyboard driver applies before any program runs. Keystone can write your plain key-to-key rules into it.", 13, Kit.Dim, href: true),
                 Privacy.Bullet("Only plain rules qualify: one key becomes another key, or is switched off, everywhere. No shortcuts, tap-or-hold, layers, mouse buttons or per-program rules."),
                 Privacy.Bullet("Writing it needs administrator rights. Windows will ask with its usual prompt; Keystone never works around that."),
@@ -63,7 +63,7 @@ public sealed class PermanentPage : PageBase
         var state = App.Data.GetState<PermanentState>("permanent");
         if (state is not null && ScancodeMap.RestartPending(state.When))
         {
-            var pending = Kit.T("The map was changed since Windows last started. Restart the PC for the change to take effect.", 13, Kit.Watch, isBold: true, href: true);
+            var pending = Kit.T("The map was changed since Windows last started. Restart the PC for the change to take effect.", 13, Kit.Watch, bold: true, href: true);
             pending.Margin = new Thickness(0, 8, 0, 0);
             _now.Children.Add(pending);
         }
@@ -290,7 +290,7 @@ public sealed class AboutPage : PageBase
     public AboutPage()
     {
         var head = Kit.Inline(14, MainWindow.Logo(44),
-            Kit.Stack(2, Kit.T("Keystone", 20, isBold: true), Kit.T($"Version {Licensing.Version}  ·  key remapper and hotkey manager for Windows", 12.5, Kit.Dim)));
+            Kit.Stack(2, Kit.T("Keystone", 20, bold: true), Kit.T($"Version {Licensing.Version}  ·  key remapper and hotkey manager for Windows", 12.5, Kit.Dim)));
         var open = Kit.Ghost("Open the data folder", () => Kit.Open(Paths.DataDir));
         open.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         Content = Kit.Stack(14,

@@ -11,7 +11,7 @@ public static class Privacy
 {
     public const string Promise = "To change what a key does, Keystone has to see every key you press. It is not a keylogger and never behaves like one.";
 
-    public static UIElement Body(bool withLimits)
+    public static UIElement Body(bool withLimits = false)
     {
         var lead = Kit.T(Promise, 13.5, null, true, true);
         var list = new List<UIElement> { lead };

@@ -103,7 +103,7 @@ public sealed class ProfilesPage : PageBase
             hotkey.Changed += delegate
             {
                 var chord = hotkey.Value;
-                if (chord != null && chord.Mods == MOD.NONE)
+                if (chord != null && chord.Mods == 0)
                 {
                     hotkey.Value = p.Hotkey;
                     hotkeyNote.Text = "Use Ctrl, Alt, Shift or Win together with a key.";

@@ -127,10 +127,10 @@ public sealed partial class RuleEditor : Dialog
         };
 
         _rule.Action = _action.Read();
-        if (_rule.Action is { Kind: ActKind.Layer, Tap: { Kind: ActKind.ToKey, Key: null or { Code: 0 } } }) _rule.Action.Tap = null;
+        if (_rule.Action is { Kind: ActKind.Layer, Tap: { Kind: ActKind.Key, Key: null or { Code: 0 } } }) _rule.Action.Tap = null;
         _rule.Name = _name.Text.Trim();
         _rule.FullScreenOnly = _fullScreen.IsChecked == true;
-        var pairing = _rule.Action.Kind is ActKind.ToHeld or ActKind.TypeText;
+        var pairing = _rule.Action.Kind is ActKind.TapHold or ActKind.Layer;
         _rule.TimingMs = pairing ? _action.TimingMs : int.TryParse(_timing.Text.Trim(), out var ms) && ms is >= 80 and <= 5000 ? ms : 0;
         _rule.HoldOnOtherKey = !pairing || _action.HoldOnOtherKey;
 

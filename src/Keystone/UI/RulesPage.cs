@@ -88,7 +88,7 @@ public sealed class RulesPage : PageBase
 
     private FrameworkElement Item(Rule r, Window? owner, nint hkl, Dictionary<long, UsageRow> usage, bool indent, bool draggable)
     {
-        FrameworkElement row = RuleRow.Build(r, owner, hkl, usage.GetValueOrDefault(r.Id), drag: false, indent: indent);
+        FrameworkElement row = RuleRow.Build(r, owner, hkl, usage.GetValueOrDefault(r.Id), indent: indent);
 
         TextBlock grip = Kit.T("⠿", 16, Kit.Faint);
         grip.Width = 24;
