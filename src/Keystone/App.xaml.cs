@@ -36,9 +36,12 @@ public partial class App : Application
         Engine.ProfileSwitched += (name, auto) => Dispatcher.BeginInvoke(() => Switched(name, auto));
         Engine.ManualPicked += id => Dispatcher.BeginInvoke(() => SelectProfile(id));
         Engine.StateChanged += () => Dispatcher.BeginInvoke(() => _window?.ShowState());
-        Engine.Emergency += () => Dispatcher.BeginInvoke(() => Toast.Show("Remapping is off",
-            "The emergency combination switched Keystone off: every key does what Windows intends. Turn it on again from the icon near the clock.",
-            alert: true, seconds: 8));
+        Engine.Emergency += () => Dispatcher.BeginInvoke(() =>
+        {
+            Toast.Show("Remapping is off", "The emergency combination switched Keystone off: every key does what Windows " +
+                "intends. Turn it on again from the icon near the clock.", alert: true, seconds: 8);
+            _window?.ShowState();
+        });
         Licensing.Changed += () => Dispatcher.BeginInvoke(Licence);
         Log.Write("Started, version " + Licensing.Version + (_off ? ", with remapping off" : ""));
 

@@ -23,6 +23,8 @@ public sealed class MainWindow : Window
     /// <summary>The icon near the clock: open, pause, the profiles, quit.</summary>
     public readonly Forms.NotifyIcon Tray = new() { Visible = true };
 
+    static readonly System.Drawing.Icon? OwnIcon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+
     [DllImport("dwmapi.dll")]
     static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
 
@@ -134,7 +136,7 @@ public sealed class MainWindow : Window
         bool on = e.HookInstalled && !e.Paused;
         var text = !e.HookInstalled ? "Keystone: remapping is off" : e.Paused ? "Keystone: paused" : "Keystone: " + e.ActiveProfileName;
         Tray.Text = text.Length > 63 ? text[..63] : text;
-        Tray.Icon = on ? System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) : System.Drawing.SystemIcons.Warning;
+        Tray.Icon = on ? OwnIcon : System.Drawing.SystemIcons.Warning;
     }
 
     void TrayMenu()
