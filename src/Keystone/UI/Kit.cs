@@ -125,7 +125,7 @@ public static partial class Kit
         for (int i = 0; i < items.Length; i++)
         {
             if (i < items.Length - 1 && items[i] is FrameworkElement f)
-                f.Margin = new Thickness(f.Margin.Left, f.Margin.Top, f.Margin.Right + right, f.Margin.Bottom + below);
+                f.Margin = new Thickness(f.Margin.Left, f.Margin.Top, Math.Max(f.Margin.Right, right), Math.Max(f.Margin.Bottom, below));
             if (items[i] is FrameworkElement { VerticalAlignment: VerticalAlignment.Stretch } v && right > 0)
                 v.VerticalAlignment = VerticalAlignment.Center;
             panel.Children.Add(items[i]);
