@@ -82,7 +82,8 @@ public sealed class MainWindow : Window
 
         Tray.DoubleClick += (_, _) => Bring();
         Tray.ContextMenuStrip = new Forms.ContextMenuStrip();
-        Tray.ContextMenuStrip.Opening += (_, _) => TrayMenu();
+        // WinForms opens an empty menu already cancelled; it is filled here, so it may open.
+        Tray.ContextMenuStrip.Opening += (_, e) => { TrayMenu(); e.Cancel = false; };
         RefreshProfiles();
         ShowState();
     }
@@ -109,7 +110,8 @@ public sealed class MainWindow : Window
     /// <summary>The pages, or the trial-ended screen in their place while Keystone may not run.</summary>
     public void ShowLicence(bool run)
     {
-        if (run) { Content = _main; _current?.Shown(); }
+        // The pages are shown afresh only when the trial-ended screen stood in their place.
+        if (run) { if (Content != _main) { Content = _main; _current?.Shown(); } }
         else
         {
             _ended ??= new TrialEndedScreen();
