@@ -44,9 +44,11 @@ public sealed class ActPanel : StackPanel
     /// key is pressed.</summary>
     public bool HoldOnOtherKey = true;
 
-    public ActPanel(Act act, bool mini, Action changed, Func<int>? selfKey = null)
+    public ActPanel(Act act, bool mini, Action changed, Func<int>? selfKey = null, int timingMs = 0, bool holdOnOtherKey = true)
     {
         _act = act.Clone();
+        TimingMs = timingMs;
+        HoldOnOtherKey = holdOnOtherKey;
         _mini = mini;
         _changed = changed;
         _selfKey = selfKey ?? (static () => 0);

@@ -26,7 +26,7 @@ public sealed partial class RuleEditor
         _timing.Text = rule.TimingMs > 0 && rule.Action.Kind is not (ActKind.TapHold or ActKind.Layer) ? rule.TimingMs.ToString() : "";
         _timing.TextAlignment = TextAlignment.Center;
         _timing.TextChanged += (_, _) => Update();
-        _action = new ActPanel(rule.Action, false, Update, () => _key.Value?.Code ?? 0) { TimingMs = rule.TimingMs, HoldOnOtherKey = rule.HoldOnOtherKey };
+        _action = new ActPanel(rule.Action, false, Update, () => _key.Value?.Code ?? 0, rule.TimingMs, rule.HoldOnOtherKey);
         _fullScreen = Kit.Check("Only while a program fills the whole screen (a game or a video)", rule.FullScreenOnly);
         _fullScreen.Click += (_, _) => Update();
         _triggerBody = new StackPanel();
