@@ -191,7 +191,8 @@ public sealed class ProfilesPage : PageBase
             {
                 if (!Dialog.Confirm(owner, "Delete the profile “" + p.Name + "”?", "Its " + Fmt.Count(rules.Count, "rule", "rules") + " are deleted with it. Export it first if you may want it back.", "Delete")) return;
                 App.Data.DeleteProfile(id);
-                App.Changed();
+                if (id == App.ProfileId) App.SelectProfile(App.Data.Profiles()[0].Id);
+                else App.Changed();
             });
             delete.IsEnabled = profiles.Count > 1;
 
