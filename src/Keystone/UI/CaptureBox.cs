@@ -16,7 +16,7 @@ public sealed class CaptureBox : Button
     public bool AllowModifiers { get; set; } = true;
 
     /// <summary>What to show when no key is set.</summary>
-    public string Placeholder { get; set; } = "Click, then press the key";
+    public string Placeholder { get; set { field = value; Show(); } } = "Click, then press the key";
 
     public CaptureBox(double width = 250)
     {
