@@ -114,9 +114,9 @@ public static class ScancodeMap
             + Section(target, target.BackupKey) + Line(Before, null) + Line(After, null) + Line(Saved, null));
     }
 
-    /// <summary>Whether the map was written after Windows last started.</summary>
+    /// <summary>Whether the map was written after Windows last started; the page writes the time in the user's culture.</summary>
     public static bool RestartPending(string when) =>
-        DateTime.TryParse(when, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var at)
+        DateTime.TryParseExact(when, "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at)
         && at > DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
 
     static string Section(MapTarget target, string key) => $"\r\n[{target.HiveName}\\{key}]\r\n";

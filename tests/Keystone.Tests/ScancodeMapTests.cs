@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Keystone.Tests;
 
 public class ScancodeMapTests
@@ -26,5 +28,22 @@ public class ScancodeMapTests
         Assert.Equal([0, 0, 0x5B, 0xE0], value[16..20]);
         Assert.Equal(pairs, ScancodeMap.Parse(value));
         Assert.Empty(ScancodeMap.Parse(null));
+    }
+
+    [Fact]
+    public void TheRestartNoteFollowsTheTimeAsThePageWritesItInAnyCulture()
+    {
+        var was = CultureInfo.CurrentCulture;
+        try
+        {
+            foreach (var name in new[] { "fi-FI", "th-TH", "ar-SA" })
+            {
+                CultureInfo.CurrentCulture = new CultureInfo(name);
+                var booted = DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
+                Assert.True(ScancodeMap.RestartPending(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")), name);
+                Assert.False(ScancodeMap.RestartPending(booted.AddMinutes(-5).ToString("yyyy-MM-ddTHH:mm:ssZ")), name);
+            }
+        }
+        finally { CultureInfo.CurrentCulture = was; }
     }
 }
