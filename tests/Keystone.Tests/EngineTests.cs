@@ -76,11 +76,20 @@ public class EngineTests
         var held = R(C, Act.ToKey(Esc));
         held.TriggerKind = TriggerKind.Hold;
         held.TimingMs = 250;
-        using var rig = new Rig(twice, held).Start();
+        var layer = R(Space, new Act { Kind = ActKind.Layer, LayerName = "L", Tap = Act.ToKey(Space) });
+        var twiceInLayer = R(A, Act.ToKey(Esc));
+        twiceInLayer.TriggerKind = TriggerKind.DoubleTap;
+        twiceInLayer.LayerId = layer.Id;
+        using var rig = new Rig(twice, held, layer, twiceInLayer).Start();
 
         Assert.False(Rig.Tap(A));
         Assert.True(Rig.Tap(A));
         Assert.Equal(["B ↓", "B ↑"], Rig.Sent());
+        Rig.Key(Space);
+        Assert.False(Rig.Tap(A));
+        Assert.True(Rig.Tap(A));
+        Rig.Key(Space, up: true);
+        Assert.Equal(["Esc ↓", "Esc ↑"], Rig.Sent());
 
         Rig.Tap(C);
         Assert.Equal(["C ↓", "C ↑"], Rig.Sent());
