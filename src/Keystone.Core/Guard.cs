@@ -23,16 +23,20 @@ internal static class Guard
     static unsafe byte* _bits;
     static EventWaitHandle? _stop;
     static Process? _watcher;
+    static readonly object _gate = new();
 
-    /// <summary>Records a key going down or up, lock-free.</summary>
+    /// <summary>Records a key going down or up, under the lock Stop takes before it unmaps the segment.</summary>
     public static unsafe void Mark(int code, bool down)
     {
-        var b = _bits;
-        if (b == null || code >= Count) return;
+        lock (_gate)
+        {
+            var b = _bits;
+            if (b == null || code >= Count) return;
 
-        ref int word = ref Unsafe.AsRef<int>(b + (code >> 5) * 4);
-        if (down) Interlocked.Or(ref word, 1 << (code & 31));
-        else Interlocked.And(ref word, ~(1 << (code & 31)));
+            ref int word = ref Unsafe.AsRef<int>(b + (code >> 5) * 4);
+            if (down) Interlocked.Or(ref word, 1 << (code & 31));
+            else Interlocked.And(ref word, ~(1 << (code & 31)));
+        }
     }
 
     public static unsafe void Start()
@@ -72,8 +76,12 @@ internal static class Guard
 
     public static unsafe void Stop()
     {
-        var b = _bits;
-        _bits = null;
+        byte* b;
+        lock (_gate)
+        {
+            b = _bits;
+            _bits = null;
+        }
 
         try
         {
