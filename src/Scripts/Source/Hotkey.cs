@@ -178,7 +178,7 @@ namespace Keystone
             bool choosing = Choosing == this;
             string label = choosing ? "press a key" : Shown;
             string tip = choosing ? "Press the key, with " + ModifierName + " held if it is to be with it. Esc: leave it as it was; Backspace: no key." : (Hint ?? "");
-            if (GUILayout.Button(new GUIContent(label, tip), GUILayout.Width(120f))) choosing = Choosing = choosing ? null : this;
+            if (GUILayout.Button(new GUIContent(label, tip), GUILayout.Width(120f))) Choosing = choosing ? null : this;
             string clash = Clash();
             if (clash != null) GUILayout.Label("<color=#e0a040>also " + clash + "</color>", Host.Small);
             GUILayout.FlexibleSpace();
