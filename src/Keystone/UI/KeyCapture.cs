@@ -131,10 +131,9 @@ public sealed class KeyCapture
 
     private void Finish(Chord? chord)
     {
-        if (_finished) return;
-        _finished = true;
+        if (Interlocked.Exchange(ref _finished, true)) return;
         _finishedAt = Environment.TickCount64;
-        if (_active == this) _active = null;
+        Interlocked.CompareExchange(ref _active, null, this);
 
         // Deliver on the UI thread, which is what a capture button's click handler runs on.
         _ui.BeginInvoke(() => _done(chord));
