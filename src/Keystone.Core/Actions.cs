@@ -5,9 +5,8 @@ using System.Runtime.InteropServices;
 
 namespace Keystone.Core;
 
-/// Carries out an `act` record. Ported from the legacy Run: a human says
-/// exactly which program, URL, or file (lead-6) — this is no shell, and
-/// nothing here runs from a model; the caller confirms `authored` acts first.
+/// Carries out a one-shot action on the worker thread. The user names
+/// exactly which program, address or file: nothing here guesses.
 static class Actions
 {
     public static void Run(Act act, nint window)
@@ -30,10 +29,10 @@ static class Actions
                 Lock();
                 break;
             case ActKind.Text:
-                Injector.Text(act.Target); // a paste (spikes/17) — exactly the authored text
+                Injector.Text(act.Target); // exactly the text the user wrote
                 break;
             case ActKind.Sequence:
-                Sequence(act.Steps); // legacy macro steps, in order, in one job (lead-6)
+                Sequence(act.Steps); // the steps, in order, in one job
                 break;
         }
     }
@@ -88,10 +87,9 @@ static class Actions
         }
     }
 
-    /// Rehearsal-only injection point: under a test data root (KEYSTONE_DATA),
-    /// lock jobs are no-ops so a surface can LOOK at the Lock tile without
-    /// past tiles actually locking the desk.
-    // no-cover:start — KEYSTONE_TEST_NOLOCK seam (spikes/22, for a human)
+    /// Under a data folder set for a test (KEYSTONE_DATA) with
+    /// KEYSTONE_TEST_NOLOCK=1, a lock does nothing, so a rehearsal can try
+    /// the Lock action without locking the PC.
     internal static bool LockIsRehearsal =>
         Paths.Overridden && Environment.GetEnvironmentVariable("KEYSTONE_TEST_NOLOCK") == "1";
 
@@ -100,10 +98,9 @@ static class Actions
         if (LockIsRehearsal) return;
         Native.LockWorkStation();
     }
-    // no-cover:end
 
-    /// The same operations as the legacy tiles: min, max-toggle, close,
-    /// always-on-top, move-to-next-monitor (spec/keystone.md tile binding).
+    /// The window operations: minimise, maximise or restore, close, keep on
+    /// top, and move to the next screen.
     static void Window(string op, nint hwnd)
     {
         if (hwnd == 0 || !Native.IsWindow(hwnd)) return;
@@ -165,10 +162,10 @@ static class Actions
         if (zoomed) Native.ShowWindow(hwnd, Native.SW_MAXIMIZE);
     }
 
-    /// ±step%, clamped at both ends (WMI brightness methods, as the legacy).
+    /// ±step%, clamped at both ends, through WMI's brightness methods.
     static void Brightness(int step)
     {
-        try // no-cover:start — WMI brightness hardware interop
+        try
         {
             var type = Type.GetTypeFromProgID("WbemScripting.SWbemLocator");
             if (type is null) return;
@@ -192,11 +189,10 @@ static class Actions
         {
             // no backlight control (desktop/external monitor) — a quiet no-op.
         }
-    } // no-cover:end
+    }
 
-    /// A Sequence job walks its steps in order, in ONE worker job (lead-6 —
-    /// the authored-confirmation gate is per job). Everything injected is
-    /// force-released on the way out, however the walk ended.
+    /// A sequence walks its steps in order, in one worker job. Everything it
+    /// holds is released on the way out, however the walk ended.
     static void Sequence(List<Step> steps)
     {
         var held = new List<int>();
@@ -210,8 +206,7 @@ static class Actions
                         break;
                     case "text":
                         Injector.Text(step.Text);
-                        Thread.Sleep(5); // let the paste land before the next step —
-                                         // essentially free (10-12 measured mins)
+                        Thread.Sleep(5); // let the text land before the next step
                         break;
                     case "down":
                         if (step.Key is { Code: > 0 } d)
@@ -232,16 +227,14 @@ static class Actions
                     case "tap":
                         if (step.Key is { Code: > 0 } tp)
                         {
-                            // each modifier is held UNDER the key alone: two modifiers
-                            // must not both ride the key's LL_KHF_INJECTED bypass
-                            // request, or they lose their bypass (SendInput treats
-                            // request bits as hierarchy, so the OR is the second one).
+                            // each modifier the key needs is pressed around it alone
+                            // and released after it, in the reverse order.
                             var mods = ModCodes(tp.Mods).Where(m => !held.Contains(m)).ToList(); // a held binding keeps them
                             foreach (var m in mods) Injector.Key(m, true);
                             Injector.Key(tp.Code, true);
                             Injector.Key(tp.Code, false);
                             for (int i = mods.Count - 1; i >= 0; i--) Injector.Key(mods[i], false);
-                            Thread.Sleep(8); // back-to-back taps can lose one (mil-0002 F5)
+                            Thread.Sleep(8); // back-to-back taps can lose one
                         }
                         break;
                 }
@@ -252,8 +245,7 @@ static class Actions
         }
     }
 
-    /// modifier flags → generic key codes, ordered so a key's bypass request
-    /// bits combine rather than override (mil-0002 F3/F4/F5).
+    /// generic modifier bits → the left key of each, Ctrl, Alt, Shift, Win.
     static IEnumerable<int> ModCodes(int generic)
     {
         if ((generic & 1) != 0) yield return 0x1d; // Ctrl

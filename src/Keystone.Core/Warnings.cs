@@ -1,5 +1,4 @@
 namespace Keystone.Core;
 
-/// A warning is one plain line a person could act on (legacy warnings,
-/// absorbed into spec/keystone.md — server error lines are data, not warnings).
+/// A warning is one plain line a person could act on.
 public sealed record Warning(bool Serious, string Text);

@@ -7,7 +7,7 @@ using Mint.Client;
 namespace Keystone;
 
 /// <summary>Entry point. Console-friendly switches print and exit without taking over the
-/// keyboard; other runs start the app. (R0.0, R6.0)</summary>
+/// keyboard; other runs start the app.</summary>
 public static class Program
 {
     [STAThread]

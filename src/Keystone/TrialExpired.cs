@@ -12,7 +12,7 @@ namespace Keystone;
 
 /// <summary>
 /// Shown where the main window would be when Keystone will run nothing - a trial that has run
-/// its course, or a licence that no longer allows running. (R0.0)
+/// its course, or a licence that no longer allows running.
 /// </summary>
 public sealed class TrialEndedScreen : Grid
 {
@@ -86,7 +86,7 @@ public sealed class TrialEndedScreen : Grid
         Children.Add(card);
     }
 
-    /// <summary>Refresh the wording for the current status. (R0.0)</summary>
+    /// <summary>Refresh the wording for the current status.</summary>
     public void Render()
     {
         var status = Licensing.Status;
