@@ -23,7 +23,7 @@ public static class Analysis
 
         if (t.Code == Del && t.Mods == 3) return "Ctrl+Alt+Del belongs to Windows. No program is allowed to see or change it.";
         if (t.Code == L && t.Mods == 8) return "Win+L (lock) belongs to Windows. No program is allowed to change it.";
-        if (t.Code == 513 && t.Mods == 0)
+        if (t.Code == Keys.Mouse.Left && t.Mods == 0)
             return "The left mouse button cannot be changed by itself: you would have no way to click. Add Ctrl, Alt, Shift or Win to it.";
         if (wheel && t.Mods == 0) return "The scroll wheel needs a modifier held with it (for example Ctrl + wheel up), or scrolling itself would be lost.";
 
@@ -204,7 +204,7 @@ public static class Analysis
     /// </summary>
     static readonly HashSet<int> Critical = new HashSet<int>(
         Keys.LetterKeys
-        .Concat(new[] { 28, 284, 1, 14, 57, 15, 42, 54, 29, 285, 56, 312, 513, 514 })
+        .Concat(new[] { 28, 284, 1, 14, 57, 15, 42, 54, 29, 285, 56, 312, Keys.Mouse.Left, Keys.Mouse.Right })
         .Concat(Enumerable.Range(2, 10))              // the digit row (2..11)
     );
 

@@ -22,15 +22,15 @@ internal static class Injector
         uint flags = 0, data = 0;
         switch (code)
         {
-            case 513: flags = down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP; break;
-            case 514: flags = down ? MOUSEEVENTF_RIGHTDOWN : MOUSEEVENTF_RIGHTUP; break;
-            case 515: flags = down ? MOUSEEVENTF_MIDDLEDOWN : MOUSEEVENTF_MIDDLEUP; break;
-            case 516: flags = down ? MOUSEEVENTF_XDOWN : MOUSEEVENTF_XUP; data = 1; break;
-            case 517: flags = down ? MOUSEEVENTF_XDOWN : MOUSEEVENTF_XUP; data = 2; break;
-            case 528: flags = MOUSEEVENTF_WHEEL; data = 120; break;
-            case 529: flags = MOUSEEVENTF_WHEEL; data = unchecked((uint)-120); break;
-            case 530: flags = MOUSEEVENTF_HWHEEL; data = unchecked((uint)-120); break;
-            case 531: flags = MOUSEEVENTF_HWHEEL; data = 120; break;
+            case Keys.Mouse.Left: flags = down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP; break;
+            case Keys.Mouse.Right: flags = down ? MOUSEEVENTF_RIGHTDOWN : MOUSEEVENTF_RIGHTUP; break;
+            case Keys.Mouse.Middle: flags = down ? MOUSEEVENTF_MIDDLEDOWN : MOUSEEVENTF_MIDDLEUP; break;
+            case Keys.Mouse.Back: flags = down ? MOUSEEVENTF_XDOWN : MOUSEEVENTF_XUP; data = 1; break;
+            case Keys.Mouse.Forward: flags = down ? MOUSEEVENTF_XDOWN : MOUSEEVENTF_XUP; data = 2; break;
+            case Keys.Mouse.WheelUp: flags = MOUSEEVENTF_WHEEL; data = 120; break;
+            case Keys.Mouse.WheelDown: flags = MOUSEEVENTF_WHEEL; data = unchecked((uint)-120); break;
+            case Keys.Mouse.WheelLeft: flags = MOUSEEVENTF_HWHEEL; data = unchecked((uint)-120); break;
+            case Keys.Mouse.WheelRight: flags = MOUSEEVENTF_HWHEEL; data = 120; break;
         }
         return new INPUT { type = INPUT_MOUSE, mi = new MOUSEINPUT { dwFlags = flags, mouseData = data, dwExtraInfo = Tag } };
     }

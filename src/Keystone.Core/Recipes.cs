@@ -96,8 +96,8 @@ public static class Recipes
             "The Back side button copies (Ctrl+C) and the Forward side button pastes (Ctrl+V).",
             () => new List<Rule>
             {
-                Remap(516, 46, toMods: 1),
-                Remap(517, 47, toMods: 1),
+                Remap(Keys.Mouse.Back, 46, toMods: 1),
+                Remap(Keys.Mouse.Forward, 47, toMods: 1),
             }),
 
         new("Insert key off",

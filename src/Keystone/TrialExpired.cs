@@ -109,8 +109,7 @@ public sealed class TrialEndedScreen : Grid
 
     private void Export()
     {
-        var path = Ui.Kit.AskSaveFile("Keystone profiles.keystone",
-            "Keystone profiles (*.keystone)|*.keystone|All files (*.*)|*.*", ".keystone");
+        var path = Ui.Kit.AskSaveFile("Keystone profiles.keystone", Portability.FileFilter, ".keystone");
         if (path == null) return;
         try
         {

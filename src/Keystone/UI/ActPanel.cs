@@ -25,7 +25,8 @@ public sealed class ActPanel : StackPanel
         ("A sequence of key presses", ActKind.Sequence),
     ];
 
-    static readonly int[] MoreKeys = [513, 514, 515, 516, 517, 528, 529, 290, 281, 272, 292, 304,
+    static readonly int[] MoreKeys = [Keys.Mouse.Left, Keys.Mouse.Right, Keys.Mouse.Middle, Keys.Mouse.Back,
+        Keys.Mouse.Forward, Keys.Mouse.WheelUp, Keys.Mouse.WheelDown, 290, 281, 272, 292, 304,
         302, 288, 362, 361, 359, 306, 364, 289, 311, 70, 69, 338, 349, 325, 100, 101, 102, 103,
         104, 105, 106, 107, 108, 109, 110, 118];
 

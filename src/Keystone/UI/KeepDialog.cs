@@ -80,10 +80,10 @@ public sealed class KeepDialog : Window
         SourceInitialized += (_, _) =>
         {
             MainWindow.TitleBar(this);
-            // GWL_EXSTYLE (-20) gains WS_EX_NOACTIVATE, so a click answers without taking the
+            // The extended style gains WS_EX_NOACTIVATE, so a click answers without taking the
             // keyboard from the window behind.
             var h = new WindowInteropHelper(this).Handle;
-            SetWindowLongPtrW(h, -20, (nint)(Native.GetWindowLongPtrW(h, -20) | 0x08000000L));
+            SetWindowLongPtrW(h, Native.GWL_EXSTYLE, (nint)(Native.GetWindowLongPtrW(h, Native.GWL_EXSTYLE) | 0x08000000L));
         };
         Closing += (_, _) => { if (!_answered) Finish(false, closing: true); };
         _timer.Tick += (_, _) => Tick();

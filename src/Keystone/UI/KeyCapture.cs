@@ -91,7 +91,7 @@ public sealed class KeyCapture
         if (code < 0) return Native.CallNextHookEx(0, code, wParam, lParam);
         var k = (Native.KBDLLHOOKSTRUCT*)lParam;
         // Input that Keystone injected itself carries this marker.
-        if ((nint)k->dwExtraInfo == 0x4B595354)
+        if (k->dwExtraInfo == Injector.Tag)
             return Native.CallNextHookEx(0, code, wParam, lParam);
 
         var key = Keys.FromEvent(k->vkCode, k->scanCode, k->flags);

@@ -174,15 +174,15 @@ public sealed class KeyboardPage : PageBase
             {
                 var l = _rules.FirstOrDefault(x => x.Id == _layer);
                 if (l != null && l.Trigger.Code == code)
-                    return new KeyLook("held", 3, "The key that switches this layer on while it is held.");
+                    return new KeyLook("held", KeyLook.LayerKey, "The key that switches this layer on while it is held.");
             }
-            if (rules.Count == 0) return new KeyLook(null, 0, null);
+            if (rules.Count == 0) return new KeyLook(null, KeyLook.Plain, null);
 
             var live = rules.Where(r => r.Enabled).ToList();
             string all = string.Join("\n",
-                rules.Select(r => (r.Enabled ? "" : "(off) ") + r.Title(hkl) + (r.Scope != 0 || r.FullScreenOnly ? "  [" + r.ScopeText() + "]" : "")));
+                rules.Select(r => (r.Enabled ? "" : "(off) ") + r.Title(hkl) + (r.Scope != ScopeMode.Everywhere || r.FullScreenOnly ? "  [" + r.ScopeText() + "]" : "")));
             if (live.Count == 0)                                            // every rule on this key is switched off
-                return new KeyLook(rules[0].Action.Short(hkl), 4, all);
+                return new KeyLook(rules[0].Action.Short(hkl), KeyLook.Dimmed, all);
 
             // The rule that fires when the key is pressed on its own, so a combination does not hide it.
             var main = live.FirstOrDefault(r => r.Trigger.Mods == 0 && r.TriggerKind == TriggerKind.Press) ?? live[0];
@@ -192,9 +192,9 @@ public sealed class KeyboardPage : PageBase
             else if (main.TriggerKind == TriggerKind.Hold) label = "hold " + label;
             if (live.Count > 1) label += $" +{live.Count - 1}";
 
-            int kind = main.Action.Kind == ActKind.Layer ? 3
-                     : (main.Action.Kind == ActKind.Disable && main.Trigger.Mods == 0 && main.TriggerKind == TriggerKind.Press) ? 2
-                     : 1;
+            int kind = main.Action.Kind == ActKind.Layer ? KeyLook.LayerKey
+                     : (main.Action.Kind == ActKind.Disable && main.Trigger.Mods == 0 && main.TriggerKind == TriggerKind.Press) ? KeyLook.Off
+                     : KeyLook.Remapped;
             return new KeyLook(label, kind, all);
         });
     }
@@ -250,7 +250,7 @@ public sealed class KeyboardPage : PageBase
 
         bool wheel = Keys.IsWheel(code), mouseBtn = Keys.IsMouse(code);
         var actions = new List<UIElement> { Kit.Primary(rules.Count == 0 ? "Change what this does…" : "Add another rule for this…", () => Edits.New(owner, code, _layer, null)) };
-        if (!wheel && !(mouseBtn && code == 513))
+        if (!wheel && !(mouseBtn && code == Keys.Mouse.Left))
         {
             if (rules.All(r => r.Trigger.Mods != 0 || r.TriggerKind != TriggerKind.Press))   // already changed otherwise
             {

@@ -48,7 +48,7 @@ public sealed class ProfilesPage : PageBase
 
     private void Import()
     {
-        string path = Kit.AskOpenFile("Keystone profiles (*.keystone)|*.keystone|All files (*.*)|*.*");
+        string path = Kit.AskOpenFile(Portability.FileFilter);
         if (path == null) return;
         try
         {
@@ -68,7 +68,7 @@ public sealed class ProfilesPage : PageBase
         string suggested = only == null
             ? "Keystone profiles"
             : App.Data.Profiles().First(p => p.Id == only.Value).Name;
-        string path = Kit.AskSaveFile(suggested + ".keystone", "Keystone profiles (*.keystone)|*.keystone|All files (*.*)|*.*", ".keystone");
+        string path = Kit.AskSaveFile(suggested + ".keystone", Portability.FileFilter, ".keystone");
         if (path == null) return;
         try
         {

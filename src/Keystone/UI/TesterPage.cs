@@ -91,7 +91,7 @@ public sealed class TesterPage : PageBase
         {
             _lines.Add(new TesterLine("Caps Lock", 0x3A, 0x14, 0x3A, false, true, false, false, "Esc ↓  Esc ↑"));
             _lines.Add(new TesterLine("Caps Lock", 0x3A, 0x14, 0x3A, false, false, false, false, "waiting to see: tap or hold"));
-            _lines.Add(new TesterLine("Back Button (side)", 0x204, 0, 0, false, false, false, true, "Ctrl+C"));
+            _lines.Add(new TesterLine("Back Button (side)", Keys.Mouse.Back, 0, 0, false, false, false, true, "Ctrl+C"));
             _lines.Add(new TesterLine("Insert", 0x152, 0x2D, 0x52, true,  false, false, false, "nothing: switched off"));
             _lines.Add(new TesterLine("A", 0x1E, 0x41, 0x1E, false, false, false, false, "unchanged"));
         }
