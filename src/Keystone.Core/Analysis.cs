@@ -113,15 +113,15 @@ public static class Analysis
                 w.Add(new Warning(false, "Every shortcut made with " + Keys.Name(t.Code, 0) + " changes with it."));
         }
 
-        var a0 = r.Action;
-        if (a0.Kind is ActKind.TapHold or ActKind.Layer || r.TriggerKind == TriggerKind.Hold)
+        var act = r.Action;
+        if (act.Kind is ActKind.TapHold or ActKind.Layer || r.TriggerKind == TriggerKind.Hold)
         {
             var k = Keys.Name(t.Code, hkl);
             w.Add(new Warning(false, $"{k} will act when it is released instead of when it is pressed, and will no longer repeat while held. That is what lets Keystone tell a tap from a hold."));
         }
         if (r.TriggerKind == TriggerKind.DoubleTap)
             w.Add(new Warning(false, "The first tap still does its normal job; it is the second tap that is replaced."));
-        if (a0.Kind == ActKind.Media && a0.Op.StartsWith("bright"))
+        if (act.Kind == ActKind.Media && act.Op.StartsWith("bright"))
             w.Add(new Warning(false, "Brightness works on built-in laptop screens. Most desktop monitors do not let Windows set it, and then nothing happens."));
         if (r.Scope != ScopeMode.Everywhere && r.Apps.Count == 0)
             w.Add(new Warning(true, "No program is chosen yet, so " + (r.Scope == ScopeMode.Only ? "this rule would never apply." : "this rule would apply everywhere.")));
@@ -164,19 +164,19 @@ public static class Analysis
     public static List<string> Lockouts(IReadOnlyList<Rule> rules, nint hkl = 0)
     {
         // what each key-of-its-own may send out instead
-        var out0 = new Dictionary<int, Rule>();
+        var remaps = new Dictionary<int, Rule>();
         foreach (var r in rules)
         {
             if (!r.Enabled || r.LayerId != 0 || r.TriggerKind != TriggerKind.Press
                 || r.Trigger.Mods != 0 || r.Scope != ScopeMode.Everywhere || r.FullScreenOnly
                 || Keys.IsMouse(r.Trigger.Code)) continue;
-            out0.TryAdd(r.Trigger.Code, r);
+            remaps.TryAdd(r.Trigger.Code, r);
         }
 
         var reachable = new HashSet<int>();
         foreach (var k in Keys.All)
             if (!Keys.IsMouse(k))
-                foreach (var o in Outputs(out0.GetValueOrDefault(k), k))
+                foreach (var o in Outputs(remaps.GetValueOrDefault(k), k))
                     reachable.Add(o);
 
         var lost = new List<string>();

@@ -13,8 +13,8 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        if (args is ["--guard", { } tokenFile, { } pipeName])
-            return Guard.Watch(tokenFile, pipeName);
+        if (args is ["--guard", { } pidText, { } mapName])
+            return Guard.Watch(pidText, mapName);
         Paths.Init(args);
 
         var activateAt = Array.IndexOf(args, "--activate");

@@ -72,8 +72,8 @@ public sealed class ProfilesPage : PageBase
         if (path == null) return;
         try
         {
-            int rules = Portability.Export(App.Data, path, only == null ? null : (System.Collections.Generic.IReadOnlyCollection<long>)new[] { only.Value });
-            Say(Fmt.Count(rules, "profile", "profiles") + " saved to " + path + ".", true);
+            int saved = Portability.Export(App.Data, path, only == null ? null : (System.Collections.Generic.IReadOnlyCollection<long>)new[] { only.Value });
+            Say(Fmt.Count(saved, "profile", "profiles") + " saved to " + path + ".", true);
         }
         catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)
         {
@@ -186,7 +186,7 @@ public sealed class ProfilesPage : PageBase
                 App.Data.SaveRules(copy.Id, cloned);
                 App.Changed();
             });
-            var export1 = Kit.Ghost("Export…", delegate { Export(id); });
+            var exportThis = Kit.Ghost("Export…", delegate { Export(id); });
             var delete = Kit.Ghost("Delete…", delegate
             {
                 if (!Dialog.Confirm(owner, "Delete the profile “" + p.Name + "”?", "Its " + Fmt.Count(rules.Count, "rule", "rules") + " are deleted with it. Export it first if you may want it back.", "Delete")) return;
@@ -202,7 +202,7 @@ public sealed class ProfilesPage : PageBase
                 Margin = new Thickness(0, 0, 0, 14),
                 Child = Kit.Card(Kit.Stack(12,
                     Kit.Stack(2, Kit.Inline(0, name, inUse), count),
-                    Kit.Wrap(8, use, rename, dup, export1, delete),
+                    Kit.Wrap(8, use, rename, dup, exportThis, delete),
                     Kit.Stack(6, Kit.Label("Shortcut that switches to this profile"), Kit.Inline(10, hotkey, clear, hotkeyNote)),
                     Kit.Stack(4, Kit.Label("Use this profile automatically while one of these programs is in front"), windows, editRow)), 16)
             });

@@ -27,9 +27,8 @@ public sealed class RecipesPage : PageBase
         var hkl = Keys.CurrentLayout();
         var existing = App.Data.Rules(App.ProfileId);
 
-        foreach (var r in Recipes.All)
+        foreach (var recipe in Recipes.All)
         {
-            var recipe = r;
             var rules = recipe.Build();
 
             var add = Kit.Primary("Add to this profile", delegate { Edits.AddMany(recipe.Build()); });

@@ -100,13 +100,13 @@ public sealed partial class RuleEditor : Dialog
             ShowScope(); Update();
         }
 
-        var @add = Kit.Input(220);
-        @add.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Add(@add.Text); } };
-        var addButton = Kit.Ghost("Add", () => Add(@add.Text));
+        var add = Kit.Input(220);
+        add.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Add(add.Text); } };
+        var addButton = Kit.Ghost("Add", () => Add(add.Text));
         var running = Kit.Ghost("A program that is open now ▾");
         running.Click += (_, _) => Kit.Menu(running, Front.RunningApps().Select(a => (a, (Action)(() => Add(a)))), 240);
         _scopeBody.Children.Add(_apps);
-        _scopeBody.Children.Add(Kit.Wrap(8, @add, addButton, running).Also(p => p.Margin = new Thickness(0, 10, -8, -8)));
+        _scopeBody.Children.Add(Kit.Wrap(8, add, addButton, running).Also(p => p.Margin = new Thickness(0, 10, -8, -8)));
         _scopeBody.Children.Add(Hint("Type the program's file name (chrome.exe) or pick one that is open. The optional title text narrows it to some of that program's windows."));
     }
 
