@@ -66,8 +66,7 @@ public sealed class KeyCapture
 
         // A thread timer that enforces the timeout and the foreground check.
         nuint watchdog = Native.SetTimer(0, 0, 200, 0);
-        Native.MSG msg;
-        while (Native.GetMessageW(out msg, 0, 0, 0) > 0)
+        while (Native.GetMessageW(out var msg, 0, 0, 0) > 0)
         {
             if (msg.message == Native.WM_TIMER)
             {

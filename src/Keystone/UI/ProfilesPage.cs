@@ -72,7 +72,7 @@ public sealed class ProfilesPage : PageBase
         if (path == null) return;
         try
         {
-            int saved = Portability.Export(App.Data, path, only == null ? null : (System.Collections.Generic.IReadOnlyCollection<long>)new[] { only.Value });
+            int saved = Portability.Export(App.Data, path, only == null ? null : new[] { only.Value });
             Say(Fmt.Count(saved, "profile", "profiles") + " saved to " + path + ".", true);
         }
         catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)

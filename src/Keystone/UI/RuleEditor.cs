@@ -33,7 +33,7 @@ public sealed partial class RuleEditor : Dialog
     {
         var parts = new List<FrameworkElement> { _key, _button, _wheel, _timing };
         parts.AddRange(_mods);
-        foreach (var e in parts.ToArray()) Detach(e);
+        foreach (var e in parts) Detach(e);
         _triggerBody.Children.Clear();
         var inline = Kit.Inline(0, new UIElement[] { Kit.T("with  ", 13, Kit.Dim) }.Concat(_mods).ToArray());
 

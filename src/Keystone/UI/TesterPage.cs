@@ -58,7 +58,7 @@ public sealed class TesterPage : PageBase
             if (_engine != null)
             {
                 _engine.TestExe = _as.Value as string ?? "";
-                _engine.Tested += line => Dispatcher.BeginInvoke((System.Action)(() => Add(line)));
+                _engine.Tested += line => Dispatcher.BeginInvoke(() => Add(line));
             }
         }
         else if (!front && _engine != null)

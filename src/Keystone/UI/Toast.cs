@@ -40,7 +40,7 @@ public sealed class Toast : Window
             Margin = new Thickness(12),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 3, Opacity = 0.35 },
         };
-        card.Child = text.Length == 0 ? (UIElement)head : Kit.Stack(6, head, Kit.T(text, 12.5, Kit.Dim, false, true));
+        card.Child = text.Length == 0 ? head : Kit.Stack(6, head, Kit.T(text, 12.5, Kit.Dim, false, true));
         Content = card;
 
         MouseLeftButtonUp += (_, _) => Close();
